@@ -278,9 +278,9 @@ namespace brimeVan {
 
             WriteToDebugConsole("Input filename: " + converterRquest.FileName);
             WriteToDebugConsole("Input parameter: " + converterRquest.Parameter);
-            splitParameters(converterRquest.Parameter);
 
             try {
+                splitParameters(converterRquest.Parameter);
                 SPSecurity.RunWithElevatedPrivileges(delegate() {
                     using (SPSite elevatedSite = new SPSite(site.ID)) {
                         using (SPWeb elevatedWeb = elevatedSite.OpenWeb(web.ID)) {
