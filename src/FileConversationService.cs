@@ -50,12 +50,8 @@ namespace brimeVan {
             }
         }
 
-        /// <summary>
-        /// The wire name is "StackTrace" even though the property name differs, so clients see
-        /// "StackTrace".
-        /// </summary>
         [DataMember(Name = "StackTrace", Order = 3, EmitDefaultValue = true)]
-        public string StatckTrace {
+        public string StackTrace {
             get {
                 return _stacktrace;
             }
