@@ -66,7 +66,7 @@ namespace brimeVan {
 
         [OperationContract(Name = "processDocument")]
         [FaultContract(typeof(FileConverterFault), Namespace = "http://sharepoint.bridge.jalvaro.example/", Name = "FileConverterFault")]
-        FileConverterResponse processDocument(FileConverterRequest converterRquest);
+        FileConverterResponse processDocument(FileConverterRequest converterRequest);
     }
 
     /// <summary>
@@ -102,7 +102,7 @@ namespace brimeVan {
 
         private byte[] documentcontents = new byte[0];
 
-        private Dictionary<string, string> parameterDictonary = new Dictionary<string, string>();
+        private Dictionary<string, string> parameterDictionary = new Dictionary<string, string>();
 
         public FileConverter() {
             try {
@@ -184,7 +184,7 @@ namespace brimeVan {
                 return;
             }
             try {
-                // Split parameters in dictonary
+                // Split parameters in dictionary
                 string[] parameterList = Regex.Split(parameters, @"(?<!(?<!\\)*\\)\&");
 
                 if (parameterList.Length > 0) {
@@ -197,7 +197,7 @@ namespace brimeVan {
                             // Keys are lowercased so lookups ignore case; a repeated key, e.g.
                             // "pdf.EmbedFonts=true&pdf.embedfonts=false", makes Add throw and
                             // becomes fault -3.
-                            parameterDictonary.Add(item[0].ToLower(), item[1]);
+                            parameterDictionary.Add(item[0].ToLower(), item[1]);
                             WriteToDebugConsole("Parameter entry: " + item[0] + "=" + item[1]);
                         }
                     }
@@ -210,7 +210,7 @@ namespace brimeVan {
 
         private string getParameter(string parameterName) {
             string value;
-            if (parameterDictonary.TryGetValue(parameterName, out value)) {
+            if (parameterDictionary.TryGetValue(parameterName, out value)) {
                 return value;
             }
             return "";
@@ -264,19 +264,19 @@ namespace brimeVan {
             }
         }
 
-        public FileConverterResponse processDocument(FileConverterRequest converterRquest) {
+        public FileConverterResponse processDocument(FileConverterRequest converterRequest) {
             // The response starts out unsuccessful with an empty stream, and is marked successful
             // only after the PDF has been copied.
             FileConverterResponse converterResponse = new FileConverterResponse();
-            converterResponse.FileName = converterRquest.FileName;
+            converterResponse.FileName = converterRequest.FileName;
             converterResponse.Stream = new MemoryStream();
             converterResponse.Successful = false;
 
-            WriteToDebugConsole("Input filename: " + converterRquest.FileName);
-            WriteToDebugConsole("Input parameter: " + converterRquest.Parameter);
+            WriteToDebugConsole("Input filename: " + converterRequest.FileName);
+            WriteToDebugConsole("Input parameter: " + converterRequest.Parameter);
 
             try {
-                splitParameters(converterRquest.Parameter);
+                splitParameters(converterRequest.Parameter);
                 SPSecurity.RunWithElevatedPrivileges(delegate() {
                     using (SPSite elevatedSite = new SPSite(site.ID)) {
                         using (SPWeb elevatedWeb = elevatedSite.OpenWeb(web.ID)) {
@@ -284,7 +284,7 @@ namespace brimeVan {
                             using (FileStream sourceStream = new FileStream(sourcePath, FileMode.Create, FileAccess.Write)) {
                                 // The incoming stream is read once to its end; it cannot be
                                 // replayed afterwards.
-                                converterRquest.Stream.CopyTo(sourceStream);
+                                converterRequest.Stream.CopyTo(sourceStream);
                                 WriteToDebugConsole("Source file size: " + sourceStream.Length);
                             }
 
