@@ -190,7 +190,7 @@ namespace brimeVan {
                 if (parameterList.Length > 0) {
                     // Each pair is split on every '=', but only the first two parts are used, so
                     // "a=b=c" stores "b"; entries without '=' are skipped.
-                    IEnumerable<string[]> items = from string s in parameterList select s.Split(new char[] { '=' });
+                    IEnumerable<string[]> items = from s in parameterList select s.Split(new char[] { '=' });
 
                     foreach (var item in items) {
                         if (item.Length >= 2) {
